@@ -54,14 +54,14 @@ public static class Banner
 		return t;
 	}
 
-	static Image Img(Transform parent, string n, Vector2 pos, Vector2 size, Sprite s, Color c)
+	internal static Image Img(Transform parent, string n, Vector2 pos, Vector2 size, Sprite s, Color c)
 	{
 		var img = Rect(parent, n, pos, size).gameObject.AddComponent<Image>();
 		img.sprite = s; img.color = c; img.raycastTarget = false;
 		return img;
 	}
 
-	static TextMeshProUGUI Txt(Transform parent, string n, Vector2 pos, string text,
+	internal static TextMeshProUGUI Txt(Transform parent, string n, Vector2 pos, string text,
 		float size, Color c, TMP_FontAsset font)
 	{
 		var t = Rect(parent, n, pos, new Vector2(1900f, size * 1.3f))
