@@ -199,7 +199,6 @@ namespace UnityEngine
         public static float deltaTime => step;
         public static float unscaledTime => time;
         public static float unscaledDeltaTime => step;
-        public static int frameCount { get; internal set; }
     }
 
     public static class Engine
@@ -223,18 +222,15 @@ namespace UnityEngine
             return messages[(t, name)] = m;
         }
 
-        internal static object Send(MonoBehaviour mb, string name)
+        internal static void Send(MonoBehaviour mb, string name)
         {
             var m = Message(mb.GetType(), name);
-            if (m == null) return null;
+            if (m == null) return;
             try
             {
-                var r = m.Invoke(mb, null);
-                if (r is IEnumerator e) mb.StartCoroutine(e);
-                return r;
+                m.Invoke(mb, null);
             }
             catch (TargetInvocationException ex) { Debug.LogException(ex.InnerException); }
-            return null;
         }
 
         // Brings each behaviour under go in line with its object's activity: Awake and OnEnable
@@ -355,14 +351,13 @@ namespace UnityEngine
         // One frame of the game.
         public static void Frame()
         {
-            Time.frameCount++;
             Time.time += Time.step;
             foreach (var mb in Live().ToArray())
                 if (mb.live && !mb.started) { mb.started = true; Send(mb, "Start"); }
             foreach (var mb in Live().ToArray()) if (mb.live && mb.started) Send(mb, "Update");
             foreach (var c in coroutines.ToArray())
             {
-                bool waiting = c.waitFor is AsyncOperation op && !op.isDone || c.waitFor is Coroutine other && !other.done;
+                bool waiting = c.waitFor is AsyncOperation op && !op.isDone;
                 if (!c.done && !waiting && c.owner) Step(c);
             }
             coroutines.RemoveAll(c => c.done || !c.owner);
@@ -421,7 +416,7 @@ namespace UnityEngine.SceneManagement
         public string name { get; }
         internal Scene(int handle, string name) { this.handle = handle; this.name = name; }
         internal static Scene Of(int handle) =>
-            handle == active.handle ? active : handle == Lasting ? new Scene(Lasting, "DontDestroyOnLoad") : new Scene(handle == 0 ? 0 : handle, "");
+            handle == active.handle ? active : handle == Lasting ? new Scene(Lasting, "DontDestroyOnLoad") : new Scene(handle, "");
         public bool IsValid() => handle != 0;
         public GameObject[] GetRootGameObjects()
         {

@@ -153,7 +153,11 @@ namespace UnityEngine
         // Unity gives the renderer its own copies on first access.
         public Material[] materials
         {
-            get => (Material[])(sharedMaterials = sharedMaterials.Select(m => m == null ? null : new Material(m)).ToArray()).Clone();
+            get
+            {
+                sharedMaterials = sharedMaterials.Select(m => m == null ? null : new Material(m)).ToArray();
+                return (Material[])sharedMaterials.Clone();
+            }
             set => sharedMaterials = value;
         }
         public Bounds bounds
@@ -228,19 +232,14 @@ namespace UnityEngine
         public Texture mainTexture { get => props.TryGetValue("_MainTex", out var t) ? t as Texture : null; set => props["_MainTex"] = value; }
     }
 
-    public class UnityException : Exception { public UnityException(string m) : base(m) { } }
+    public class UnityException : Exception { }
 
     public class Texture : Object { public int width, height; }
     public class Texture2D : Texture
     {
         Color[] pixels;
-        public bool isReadable = true;
         public Texture2D(int width, int height) { this.width = width; this.height = height; pixels = new Color[width * height]; }
-        public Color[] GetPixels()
-        {
-            if (!isReadable) throw new UnityException("Texture '" + name + "' is not readable.");
-            return (Color[])pixels.Clone();
-        }
+        public Color[] GetPixels() => (Color[])pixels.Clone();
         public void SetPixels(Color[] colors) => pixels = (Color[])colors.Clone();
         public void Apply() { }
     }
