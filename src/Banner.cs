@@ -40,8 +40,9 @@ public static class Banner
 		{
 			Plugin.Log.LogWarning("rank icon: " + e.Message);
 		}
-		return Img(parent, "Token", pos, new Vector2(size, size),
-			Art.ToSprite(Art.Token()), Color.white);
+		// Its own holder, as the prefab has, so the wobble turns the token and not the card.
+		return Img(Rect(parent, "PRankIcon", pos, new Vector2(size, size)), "Token", Vector2.zero,
+			new Vector2(size, size), Art.ToSprite(Art.Token()), Color.white);
 	}
 
 	static RectTransform Rect(Transform parent, string n, Vector2 pos, Vector2 size)

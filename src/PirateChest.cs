@@ -296,6 +296,9 @@ namespace PirateToken
             crate.transform.localRotation = Quaternion.identity;
             if (col != null)
             {
+                // World bounds run along the world's axes, so the yaw is undone while they are
+                // measured.
+                root.rotation = Quaternion.identity;
                 var cs = col.bounds.size;
                 // This is the size of the trimmed body scaled by 1.7, which comes to 2.856 × 2.21
                 // × 1.836. For example, a 2 × 2 × 2 collider gets its scale multiplied by 1.428,
@@ -312,6 +315,7 @@ namespace PirateToken
                 // height that Center aims at, so the beam meets the hit volume in its middle.
                 crate.transform.localPosition = new Vector3(0, 0.65f * scale, 0)
                     - root.InverseTransformVector(cc - crate.transform.position);
+                root.rotation = rot;
             }
             Object.Destroy(holder);
 

@@ -324,8 +324,9 @@ namespace PirateToken
                 // the same chunks every frame.
                 if (Mathf.Abs(x - cx) > Radius + 1 || Mathf.Abs(z - cz) > Radius + 1) drop.Add(kv.Key);
             }
-            // A chunk destroyed elsewhere compares equal to null, so only its key is removed.
-            foreach (long k in drop) { if (chunks[k] != null) Destroy(chunks[k]); chunks.Remove(k); }
+            // A chunk destroyed elsewhere compares equal to null, so only its key is removed. The
+            // ground's own material copy isn't destroyed with the chunk, so it goes first.
+            foreach (long k in drop) { if (chunks[k] != null) { Destroy(chunks[k].transform.Find("Ground").GetComponent<Renderer>().sharedMaterial); Destroy(chunks[k]); } chunks.Remove(k); }
 
             // Only when the player is more than 40 m below the ground and alive. Zeroing velocity
             // stops the fall speed from carrying over after the teleport.

@@ -75,8 +75,13 @@ public class JobTests
     public void ShotChestCrumblesAndTheRareRollRevealsAndEarnsTheToken()
     {
         var dir = Host.NewGame();
-        var output = Host.Run(dir, Host.IntoPT.Concat(new[] { "shoot 0,0,30", "frames 3", "seed 7749", "shoot 0,0,30",
-            "frames 500", "tree FinalRank", "continue", "frames 5" }).ToArray());
+        var output = Host.Run(dir, Host.IntoPT.Concat(new[] { "tree PT_World", "shoot 0,0,30", "frames 3", "seed 7749",
+            "shoot 0,0,30", "frames 500", "tree FinalRank", "continue", "frames 5" }).ToArray());
+        // Each chest's hit box is sized along its own axes, whatever its yaw.
+        var hitBoxes = Regex.Matches(Host.Between(output, "tree PT_World", "shoot 0,0,30"), @"^      Crate .*\[collider scale (.*)\]$",
+            RegexOptions.Multiline).Select(m => m.Groups[1].Value).ToList();
+        Assert.Equal(145, hitBoxes.Count);
+        Assert.All(hitBoxes, s => Assert.Equal("(1.43, 1.11, 0.92)", s));
         var crumble = Host.Between(output, "shoot 0,0,30", "seed 7749");
         Assert.Contains("[Game] Breakable 'Crate' broke", crumble);
         Assert.DoesNotContain("rolled", crumble);

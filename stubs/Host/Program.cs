@@ -111,6 +111,7 @@ static class Program
         var line = new string(' ', depth * 2) + go.name + " " + t.position + (go.activeSelf ? "" : " (off)");
         foreach (var text in go.GetComponents<TMP_Text>()) line += " \"" + text.text.Replace("\n", "\\n") + "\"";
         if (go.GetComponent<Button>() != null) line += " [button]";
+        if (go.GetComponent<Collider>() != null) line += " [collider scale " + t.lossyScale + "]";
         Console.WriteLine(line);
         foreach (Transform c in t) Print(c, depth + 1);
     }
