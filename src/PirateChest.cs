@@ -182,8 +182,7 @@ namespace PirateToken
         public Vector3 Center
         {
             // 0.65 × 1.7 = 1.105 above the root, matching where Create centres the crate collider.
-            // The 1.7 must stay equal to Create's scale.
-            get { return root.position + Vector3.up * 0.65f * 1.7f; }
+            get { return root.position + Vector3.up * 0.65f * Plugin.ChestScale; }
         }
 
         private Transform root;
@@ -223,7 +222,6 @@ namespace PirateToken
                 gold = coin != null ? new Material(coin) :
                     A.Tinted("Assets/Materials/Dev/Wood/Crate.mat", Art.Gold, 1f);
             }
-            const float scale = 1.7f;
 
             var go = new GameObject("PirateChest");
             var root = go.transform;
@@ -233,7 +231,7 @@ namespace PirateToken
 
             var vis = new GameObject("Visual").transform;
             vis.SetParent(root, false);
-            vis.localScale = Vector3.one * scale;
+            vis.localScale = Vector3.one * Plugin.ChestScale;
 
             // body
             A.Box(vis, new Vector3(0, 0.47f, 0), new Vector3(1.6f, 0.84f, 1f), wood, PrimitiveType.Cube);
@@ -303,7 +301,7 @@ namespace PirateToken
                 // This is the size of the trimmed body scaled by 1.7, which comes to 2.856 × 2.21
                 // × 1.836. For example, a 2 × 2 × 2 collider gets its scale multiplied by 1.428,
                 // 1.105 and 0.918.
-                var want = new Vector3(1.68f, 1.3f, 1.08f) * scale;
+                var want = new Vector3(1.68f, 1.3f, 1.08f) * Plugin.ChestScale;
                 var ls = crate.transform.localScale;
                 // A degenerate collider keeps its scale, which avoids dividing by a near-zero
                 // extent.
@@ -313,7 +311,7 @@ namespace PirateToken
                 var cc = col.bounds.center;
                 // This moves the collider's centre to 0.65 × 1.7 = 1.105 above the root, the same
                 // height that Center aims at, so the beam meets the hit volume in its middle.
-                crate.transform.localPosition = new Vector3(0, 0.65f * scale, 0)
+                crate.transform.localPosition = new Vector3(0, 0.65f * Plugin.ChestScale, 0)
                     - root.InverseTransformVector(cc - crate.transform.position);
                 root.rotation = rot;
             }
@@ -329,7 +327,7 @@ namespace PirateToken
             if (revealing) return false;
 
             // 1 in 137,500
-            if (Random.Range(0, 137500) != 0)
+            if (Random.Range(0, Plugin.TokenOdds) != 0)
             {
                 // On an ordinary roll the visuals go and the break proceeds.
                 if (root != null) Object.Destroy(root.gameObject, 0.01f);
@@ -371,7 +369,7 @@ namespace PirateToken
             MonoSingleton<NewMovement>.TryGetInstance(out nm);
 
             // 1.1 × 1.7 = 1.87 above the root, a little above the aim point.
-            Vector3 center = chest.position + Vector3.up * 1.1f * 1.7f;
+            Vector3 center = chest.position + Vector3.up * 1.1f * Plugin.ChestScale;
 
             // flat so the mixer's reverb doesn't swallow it
             var aud = gameObject.AddComponent<AudioSource>();

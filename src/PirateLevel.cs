@@ -391,8 +391,7 @@ namespace PirateToken
                 }
             }
 
-            int chests = 3;
-            for (int i = 0; i < chests; i++)
+            for (int i = 0; i < Plugin.ChestsPerChunk; i++)
             {
                 var p = spot(); if (!ok(p)) continue;
                 PirateChest.Create(go.transform, p, Quaternion.Euler(0, (float)rng.NextDouble() * 360f, 0));

@@ -517,7 +517,7 @@ namespace PirateToken
             if (!Plugin.PirateActive) return;
             var t = Traverse.Create(__instance);
             t.Field("layerString").SetValue("SECRET LEVEL");
-            t.Field("nameString").SetValue("P-T: P-RANK TOKEN");
+            t.Field("nameString").SetValue(PirateLevel.LevelTitle);
         }
     }
 
