@@ -12,7 +12,7 @@ public static class Banner
 {
 	// The game's rank icon prefab; falls back to the drawn
 	// token when the prefab can't be loaded or has no graphic.
-	static Graphic RankIconP(Transform parent, Vector2 pos, float size)
+	static Graphic PRankIcon(Transform parent, Vector2 pos, float size)
 	{
 		var prefab = A.Load<GameObject>("Assets/Prefabs/UI/Rank Icon.prefab");
 		// The try covers only a loaded prefab, and any exception falls through to the drawn token
@@ -28,8 +28,8 @@ public static class Banner
 				// The longer side of the prefab is scaled to fit size; the floor of 1 avoids
 				// dividing by zero on an empty rect. For example, a 512-wide prefab at size 230
 				// gets a scale of about 0.45.
-				float map = Mathf.Max(1f, Mathf.Max(art.rect.width, art.rect.height));
-				art.localScale = Vector3.one * (size / map);
+				float longest = Mathf.Max(1f, Mathf.Max(art.rect.width, art.rect.height));
+				art.localScale = Vector3.one * (size / longest);
 			}
 			var icon = inst.GetComponent<RankIcon>() ?? inst.GetComponentInChildren<RankIcon>(true);
 			if (icon != null) icon.SetRank(12);
@@ -101,13 +101,13 @@ public static class Banner
 
 		// Everything hangs off Main so the drop-in scale shrinks the whole card about its centre.
 		var main = Rect(go.transform, "Main", Vector2.zero, new Vector2(1920f, 1080f));
-		var back = Img(main, "Glow", new Vector2(0f, 60f), new Vector2(1400f, 900f),
+		var glow = Img(main, "Glow", new Vector2(0f, 60f), new Vector2(1400f, 900f),
 			Art.ToSprite(Art.Glow()), new Color(1f, 0.75f, 0.25f, 0.55f));
 		var word = Txt(main, "Back", new Vector2(0f, 150f),
 			"P-RANK LEVEL ACCESS", 190f, new Color(1f, 0.78f, 0.2f, 0.28f), font);
 		// Created after the faint back title so it draws on top of it, since UI siblings draw in
 		// creation order.
-		var icon = RankIconP(main, new Vector2(0f, 150f), 230f);
+		var icon = PRankIcon(main, new Vector2(0f, 150f), 230f);
 		Txt(main, "YouFound", new Vector2(0f, -20f), "YOU FOUND",
 			56f, Color.white, font);
 		var name = Txt(main, "Name", new Vector2(0f, -110f),
@@ -159,7 +159,7 @@ public static class Banner
 			word.rectTransform.localScale = Vector3.one * (1f + life * 0.03f);
 			icon.rectTransform.parent.localRotation =
 				Quaternion.Euler(0, 0, Mathf.Sin(life * 3f) * 4f);
-			back.color = new Color(1f, 0.75f, 0.25f, 0.45f + Mathf.Sin(life * 6f) * 0.1f);
+			glow.color = new Color(1f, 0.75f, 0.25f, 0.45f + Mathf.Sin(life * 6f) * 0.1f);
 
 			for (int i = 0; i < pieces.Count; i++)
 			{

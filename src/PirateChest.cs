@@ -238,10 +238,10 @@ namespace PirateToken
             A.Box(vis, new Vector3(0, 0.9f, 0), new Vector3(0.72f, 0.8f, 1f), wood, PrimitiveType.Cylinder, Quaternion.Euler(0, 0, 90));
 
             // iron bands
-            foreach (float y in new float[] { -0.55f, 0.55f })
+            foreach (float x in new float[] { -0.55f, 0.55f })
             {
-                A.Box(vis, new Vector3(y, 0.47f, 0), new Vector3(0.12f, 0.86f, 1.04f), iron, PrimitiveType.Cube);
-                A.Box(vis, new Vector3(y, 0.9f, 0), new Vector3(0.75f, 0.065f, 1.04f), iron, PrimitiveType.Cylinder, Quaternion.Euler(0, 0, 90));
+                A.Box(vis, new Vector3(x, 0.47f, 0), new Vector3(0.12f, 0.86f, 1.04f), iron, PrimitiveType.Cube);
+                A.Box(vis, new Vector3(x, 0.9f, 0), new Vector3(0.75f, 0.065f, 1.04f), iron, PrimitiveType.Cylinder, Quaternion.Euler(0, 0, 90));
             }
             // corner studs
             foreach (float sx in new float[] { -0.78f, 0.78f })

@@ -247,14 +247,14 @@ namespace PirateToken
         {
             try
             {
-                var pop = StockMapInfo.Instance;
-                if (pop != null)
+                var mapInfo = StockMapInfo.Instance;
+                if (mapInfo != null)
                 {
                     // The whole assets value is written back, so the change holds whether the
                     // getter returns a copy or a reference.
-                    var a = pop.assets;
+                    var a = mapInfo.assets;
                     a.LargeText = LevelTitle;
-                    pop.assets = a;
+                    mapInfo.assets = a;
                 }
                 foreach (var ls in Resources.FindObjectsOfTypeAll<LevelStats>())
                     if (ls != null && ls.gameObject.scene.IsValid() && ls.levelName != null && !ls.cyberGrind)

@@ -220,8 +220,8 @@ namespace PirateToken
             float h = ffr.height;
             // With a row 400 wide the gap is 48 and each box is 176. The centres sit at cx ∓ 112,
             // which leaves the inner edges 24 either side of cx.
-            float cw = ffr.width * 0.12f;        // the gap between the two boxes
-            float colW = (ffr.width - cw) / 2f;  // each box's width
+            float gap = ffr.width * 0.12f;       // the gap between the two boxes
+            float colW = (ffr.width - gap) / 2f; // each box's width
             float cx = tr.center.x;              // both boxes centred on the title's line
             float rowY = ffr.center.y;           // and at the row's height
             Log.LogInfo("End screen layout: title " + tr + ", row " + ffr);
@@ -246,8 +246,8 @@ namespace PirateToken
                 return;
             }
 
-            Place(ffR, new Vector2(cx - (colW + cw) / 2f, rowY), new Vector2(colW, h));
-            Place(panels, new Vector2(cx + (colW + cw) / 2f, rowY), new Vector2(colW, h));
+            Place(ffR, new Vector2(cx - (colW + gap) / 2f, rowY), new Vector2(colW, h));
+            Place(panels, new Vector2(cx + (colW + gap) / 2f, rowY), new Vector2(colW, h));
             if (texts.Length > 0)
             {
                 Fill(texts[0].rectTransform);
@@ -502,9 +502,9 @@ namespace PirateToken
             // Already broken blocks and non-chest objects take the game's normal path. For a
             // chest, OnHit's result decides whether Break runs.
             if (__instance == null || __instance.broken) return true;
-            var mb = __instance.GetComponent<PirateChest>();
-            if (mb == null) return true;
-            return mb.OnHit();
+            var chest = __instance.GetComponent<PirateChest>();
+            if (chest == null) return true;
+            return chest.OnHit();
         }
     }
 
