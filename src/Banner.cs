@@ -75,7 +75,7 @@ public static class Banner
 	}
 
 	// Plays the banner once, then destroys itself.
-	public static System.Collections.IEnumerator Show()
+	public static IEnumerator Show()
 	{
 		var go = new GameObject("PirateTokenBanner");
 		var canvas = go.AddComponent<Canvas>();

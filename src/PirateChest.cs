@@ -86,7 +86,7 @@ namespace PirateToken
             // Squared distances avoid a square root. Chests at 120 or more are never picked: one
             // at 100 gives 10000, which is under 14400.
             float bestSq = Range * Range;
-            int mask = (int)LayerMaskDefaults.Get(LMD.Environment);
+            int mask = LayerMaskDefaults.Get(LMD.Environment);
             foreach (var c in PirateChest.All)
             {
                 if (c == null || !c.Available) continue;
