@@ -3,7 +3,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
 
-public class JobTests
+public class PirateTokenTests
 {
     [Fact]
     public void LoadWritesProgressLoadsTheSoundAndExpiresAnActivatedToken()
